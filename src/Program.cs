@@ -15,7 +15,7 @@ namespace ShardsOnlineWatchdog
 
         static int m_Timeout = Properties.Settings.Default.TimeOut;
 
-        static string m_fileName = Properties.Settings.Default.ServerRoot + "\\" + Properties.Settings.Default.HeartbeatFile;
+        static string m_fileName = Path.Combine(Properties.Settings.Default.ServerRoot, Properties.Settings.Default.HeartbeatFile);
         static string m_ServiceName = Properties.Settings.Default.ServiceName;
 
         public static void RestartShard()
@@ -168,7 +168,7 @@ namespace ShardsOnlineWatchdog
                 "\nLag Tolerance:   " + Properties.Settings.Default.HeartbeatTolerance +
                 "\nRestart Timeout: " + Properties.Settings.Default.TimeOut + " seconds");
 
-            if (File.Exists(Properties.Settings.Default.ServerRoot + "\\" + Properties.Settings.Default.HeartbeatFile))
+            if (File.Exists(Path.Combine(Properties.Settings.Default.ServerRoot, Properties.Settings.Default.HeartbeatFile)))
             {
                 Console.WriteLine("External file found!");
             }
