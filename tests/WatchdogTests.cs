@@ -16,6 +16,7 @@ namespace ShardsOnlineWatchdog.Tests
     {
         private string m_Folder = Path.Combine(Path.GetTempPath(), "watchdog-" + Guid.NewGuid().ToString("N"));
         private string m_HeartbeatFile;
+        private string m_StatusFile;
         private Process m_Process;
         private List<string> m_Output = new List<string>();
 
@@ -24,6 +25,7 @@ namespace ShardsOnlineWatchdog.Tests
             string root = Path.Combine(m_Folder, "root");
             Directory.CreateDirectory(root);
             m_HeartbeatFile = Path.Combine(root, "Heartbeat.txt");
+            m_StatusFile = Path.Combine(m_Folder, "TestShard.status");
             foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
             {
                 File.Copy(file, Path.Combine(m_Folder, Path.GetFileName(file)));
@@ -74,12 +76,12 @@ namespace ShardsOnlineWatchdog.Tests
 
         public void WriteStatus(string status)
         {
-            File.WriteAllText(Path.Combine(m_Folder, "TestShard.status"), status);
+            File.WriteAllText(m_StatusFile, status);
         }
 
         public bool StatusBecomes(string status)
         {
-            return Eventually(() => File.ReadAllText(Path.Combine(m_Folder, "TestShard.status")) == status);
+            return Eventually(() => File.ReadAllText(m_StatusFile) == status);
         }
 
         public void Start()
