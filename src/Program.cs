@@ -11,7 +11,7 @@ namespace ShardsOnlineWatchdog
     {
 
         static DateTime m_LastCheck = DateTime.MinValue;
-        static DateTime m_LastRestart = DateTime.MinValue;
+        static DateTime m_LastRestart = DateTime.UtcNow;
 
         static int m_Timeout = Properties.Settings.Default.TimeOut;
 

@@ -206,7 +206,7 @@ namespace ShardsOnlineWatchdog.Tests
         }
 
         [Fact]
-        public void StaleHeartbeatStartsAStoppedShardAndStopsItAfterTimeOut()
+        public void StaleHeartbeatStartsAStoppedShardAndStopsAHungOneAfterTimeOut()
         {
             using (Watchdog watchdog = new Watchdog(2, 2))
             {
@@ -221,6 +221,16 @@ namespace ShardsOnlineWatchdog.Tests
                 Assert.True(watchdog.StatusBecomes("Stopped"), watchdog.Output);
                 Assert.Contains("We will wait", watchdog.Output);
                 Assert.DoesNotContain("Friendly Start failed", watchdog.Output);
+                Assert.Equal(0, watchdog.Quit());
+            }
+            using (Watchdog watchdog = new Watchdog(2, 2))
+            {
+                // hung from the start: no restart of the watchdog's own to count from
+                watchdog.WriteHeartbeat(DateTime.UtcNow.AddHours(-1));
+                watchdog.WriteStatus("Running");
+                watchdog.Start();
+                Assert.True(watchdog.Prints("Trying to force restart"), watchdog.Output);
+                Assert.True(watchdog.StatusBecomes("Stopped"), watchdog.Output);
                 Assert.Equal(0, watchdog.Quit());
             }
         }
