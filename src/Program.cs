@@ -27,7 +27,7 @@ namespace ShardsOnlineWatchdog
             switch (myService.Status)
             {
                 case ServiceControllerStatus.Running:
-                    if ((DateTime.UtcNow - m_LastRestart).Ticks / 10000000 > m_Timeout &&
+                    if ((DateTime.UtcNow - m_LastRestart).Ticks / TimeSpan.TicksPerSecond > m_Timeout &&
                         m_LastRestart != DateTime.MinValue)
                     {
                         Console.WriteLine("Shard Service is in Running state, but failed to write heartbeat file in due time (" + Properties.Settings.Default.TimeOut + " seconds). Service is hanging most likely. Trying to force restart ...");
