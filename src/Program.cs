@@ -110,7 +110,7 @@ namespace ShardsOnlineWatchdog
 
 
 
-        private static void myEvent(Object source, ElapsedEventArgs e)
+        private static void CheckHeartbeat(Object source, ElapsedEventArgs e)
         {
             string strLine;
             StreamReader objReader = new StreamReader(m_fileName);
@@ -151,7 +151,7 @@ namespace ShardsOnlineWatchdog
         {
 
             System.Timers.Timer TheTimer = new System.Timers.Timer();
-            TheTimer.Elapsed += new ElapsedEventHandler(myEvent);
+            TheTimer.Elapsed += new ElapsedEventHandler(CheckHeartbeat);
 
             TheTimer.Interval = Properties.Settings.Default.CheckIntervalSecs * 1000 ;
 
